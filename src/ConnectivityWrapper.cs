@@ -357,8 +357,11 @@ namespace Quavilor.SecondScreen.Usb
             Log.Write("Device Path : " + deviceInfo.DevicePath);
             result = this.stack.DeviceOpen(this.stack.StackHandle, deviceInfo.Suid, out tempHandle);
             Log.Write("DeviceOpen result = " + result);
-            // The handle, Suid and path are stored whatever DeviceOpen returned, so IsDeviceOpened
-            // reflects the attempt, not its result.
+            if (result != CONN_ERROR.CONN_ERROR_NO_ERROR)
+            {
+                return;
+            }
+
             this.stack.DeviceHandle = tempHandle;
             this.OpenedDeviceSuid = deviceInfo.Suid;
             this.OpenedDeviceUsbPath = deviceInfo.DevicePath;
