@@ -59,8 +59,8 @@ namespace Quavilor.SecondScreen.Usb
 
             try
             {
-                var sourceFile = AppDomain.CurrentDomain.BaseDirectory + "\\" + SecondScreenUsbDriverZipFileName;
-                var destFile = ApplicationData.Current.LocalFolder.Path + "\\" + SecondScreenUsbDriverZipFileName;
+                var sourceFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SecondScreenUsbDriverZipFileName);
+                var destFile = Path.Combine(ApplicationData.Current.LocalFolder.Path, SecondScreenUsbDriverZipFileName);
                 Log.Write("sourceFile = " + sourceFile);
                 Log.Write("destFile = " + destFile);
 
@@ -80,7 +80,7 @@ namespace Quavilor.SecondScreen.Usb
             bool isTrusted = false;
             try
             {
-                var filePath = ApplicationData.Current.LocalFolder.Path + "\\" + SecondScreenUsbDriverFileName;
+                var filePath = Path.Combine(ApplicationData.Current.LocalFolder.Path, SecondScreenUsbDriverFileName);
                 var certificate = X509Certificate.CreateFromSignedFile(filePath);
                 if (certificate.GetCertHashString() == CertificateHashString)
                 { // Checks if it is signed with the expected certificate.

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using Quavilor.SecondScreen.Usb;
@@ -49,18 +48,8 @@ public class CompressionTests
     [Fact]
     public void ExtractFileLogsAMissingZipInsteadOfThrowing()
     {
-        var log = new StringWriter();
-        var listener = new TextWriterTraceListener(log);
-        Trace.Listeners.Add(listener);
-        try
-        {
-            Compression.ExtractFile(Path.Combine(root, "missing.zip"), Path.Combine(root, "out"), true);
-        }
-        finally
-        {
-            Trace.Listeners.Remove(listener);
-        }
+        var log = LogCapture.Of(() => Compression.ExtractFile(Path.Combine(root, "missing.zip"), Path.Combine(root, "out"), true));
 
-        Assert.Contains("[Compression.ExtractFile] Exception : ", log.ToString());
+        Assert.Contains("[Compression.ExtractFile] Exception : ", log);
     }
 }
