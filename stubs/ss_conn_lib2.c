@@ -11,6 +11,7 @@ enum { NO_ERROR, FAILURE, NOT_READY, LIB_NOT_STARTED, LIB_ALREADY_STARTED };
 enum { PARAM_TYPE_CONNECTION = 1, PARAM_TYPE_NOTIFICATION = 2 };
 enum { NOTI_CATEGORY_DEVICE = 1, NOTI_TYPE_DEVICEREMOVE = 2 };
 #define MAX 16
+#define MAX_CONNECTIONS (MAX * 4)
 
 typedef struct { uint8_t Type, Revision; uint16_t Size; } HEADER;
 typedef struct { HEADER Header; int Operation, IpFamily, Protocol, Port, DynamicPort, ClientPort; } CONNECTION_PARAM;
@@ -22,7 +23,7 @@ static int started, attachedCount, nextId;
 static DEVICE_INFO attached[MAX];
 static struct { int used; NOTIFICATION_CALLBACK callbacks[MAX]; } stacks[MAX];
 static struct { int used, stack; char suid[64]; } devices[MAX];
-static struct { int used, device, port; } connections[MAX * 4];
+static struct { int used, device, port; } connections[MAX_CONNECTIONS];
 
 /* Index of the used slot whose address is the handle, or -1. */
 #define FIND(table, handle) find((handle), (table), sizeof(table[0]), sizeof(table) / sizeof(table[0]))
@@ -150,7 +151,7 @@ int ConnlibConnectionOpen(void *device, CONNECTION_PARAM *param, void **connecti
     if (d < 0 || find_attached(devices[d].suid) < 0 || param->Header.Type != PARAM_TYPE_CONNECTION
         || param->Header.Size != sizeof(*param)) return FAILURE;
     FREE_SLOT(connections, c);
-    if (c == MAX * 4) return FAILURE;
+    if (c == MAX_CONNECTIONS) return FAILURE;
     connections[c].used = 1;
     connections[c].device = d;
     connections[c].port = param->Port;
@@ -199,7 +200,7 @@ int SimOpened(int *ports, int max, int *deviceCount, int *stackCount)
     *deviceCount = *stackCount = 0;
     for (int s = 0; s < MAX; s++) *stackCount += stacks[s].used;
     for (int d = 0; d < MAX; d++) *deviceCount += devices[d].used;
-    for (int c = 0; c < MAX * 4; c++)
+    for (int c = 0; c < MAX_CONNECTIONS; c++)
         if (connections[c].used && count < max) ports[count++] = connections[c].port;
     return count;
 }
