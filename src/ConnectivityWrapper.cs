@@ -451,6 +451,10 @@ namespace Quavilor.SecondScreen.Usb
                     // Queried only to learn whether any device remains; zero remaining shuts the
                     // whole stack down.
                     this.stack.GetDeviceList(out deviceInfoPointer, out int deviceCount);
+                    if (deviceInfoPointer != IntPtr.Zero)
+                    {
+                        this.stack.GetDeviceListFree(deviceInfoPointer);
+                    }
 
                     if (deviceCount == 0) // 모든 디바이스가 제거됨
                     {

@@ -276,6 +276,10 @@ namespace Quavilor.SecondScreen.Usb
             }
 
             processes.FirstOrDefault()?.Kill();
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
             Log.Write("Killed");
         }
     }

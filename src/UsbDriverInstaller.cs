@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using Windows.Storage;
@@ -82,8 +83,8 @@ namespace Quavilor.SecondScreen.Usb
             {
                 var filePath = Path.Combine(ApplicationData.Current.LocalFolder.Path, SecondScreenUsbDriverFileName);
                 var certificate = X509Certificate.CreateFromSignedFile(filePath);
-                if (certificate.GetCertHashString() == CertificateHashString)
-                { // Checks if it is signed with the expected certificate.
+                if (certificate.GetCertHashString() == CertificateHashString && IsSignatureValid(filePath))
+                { // Checks if it is signed with the expected certificate and the signature matches the file.
                     isTrusted = true;
                 }
             }
@@ -96,6 +97,64 @@ namespace Quavilor.SecondScreen.Usb
             return isTrusted;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature (WINTRUST_ACTION_GENERIC_VERIFY_V2), so an
+        /// altered file that kept its signature block is not trusted.
+        /// </summary>
+        private static bool IsSignatureValid(string filePath)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = filePath };
+            var fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+                var data = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+                    dwUIChoice = 2, // WTD_UI_NONE
+                    dwUnionChoice = 1, // WTD_CHOICE_FILE
+                    pFile = fileInfoPointer
+                };
+                var action = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPointer);
+                Marshal.FreeHGlobal(fileInfoPointer);
+            }
+        }
+
         private void LaunchDriverInstaller()
         {
             Log.Write("(+)");
@@ -103,7 +162,7 @@ namespace Quavilor.SecondScreen.Usb
             try
             {
                 var path = ApplicationData.Current.LocalFolder.Path;
-                Process process = new Process()
+                using Process process = new Process()
                 {
                     StartInfo = new ProcessStartInfo
                     {
