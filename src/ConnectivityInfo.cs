@@ -15,7 +15,7 @@ namespace Quavilor.SecondScreen.Usb
         public ConnectivityInfo(CONN_TYPE connectionType, CONN_PROTO protocol, int requestPort)
         {
             Param.Header.Type = 1;
-            Param.Header.Revision = 1;
+            Param.Header.Revision = ConnectivityStackConstants.CONN_CONNECTION_PARAM_REVISION_1;
             // Size is the marshalled size, not the managed one, and is narrowed to ushort.
             Param.Header.Size = (ushort)Marshal.SizeOf<CONN_CONNECTION_PARAM>();
 

@@ -57,10 +57,10 @@ namespace Quavilor.SecondScreen.Usb
         private void SetNotificationParam(out CONN_NOTIFICATION_PARAM notificationParam, CONN_NOTIFICATION_CALLBACK callback)
         {
             notificationParam.Header.Type = CONN_PARAM_TYPE.CONN_PARAM_TYPE_NOTIFICATION;
-            notificationParam.Header.Revision = (byte)1;
+            notificationParam.Header.Revision = ConnectivityStackConstants.CONN_NOTIFICATION_PARAM_REVISION_1;
             notificationParam.Header.Size = (UInt16)Marshal.SizeOf(typeof(CONN_NOTIFICATION_PARAM));
 
-            notificationParam.bRegister = (byte)1; // register
+            notificationParam.bRegister = 1; // register
             notificationParam.Category = CONN_NOTI_CATEGORY.CONN_NOTI_CATEGORY_DEVICE;
             notificationParam.NotiCallback = callback;
         }
@@ -94,8 +94,7 @@ namespace Quavilor.SecondScreen.Usb
                 case CONN_ERROR.CONN_ERROR_NO_ERROR:
                     // Both a fresh start and an already-started library lead to opening the stack;
                     // any other startup result falls through to CloseUsb and false.
-                    IntPtr tempHandle = IntPtr.Zero;
-                    result = this.stack.StackOpen(out tempHandle);
+                    result = this.stack.StackOpen(out IntPtr tempHandle);
                     Log.Write("StackOpen result = " + result);
                     // The handle is stored even when StackOpen fails, so the CloseUsb call below
                     // can close whatever handle was returned.
@@ -165,7 +164,7 @@ namespace Quavilor.SecondScreen.Usb
                 // The loop stops on any result other than NOT_READY, provided a list pointer came
                 // back. A failure with a non-null pointer also ends the retries and is then caught
                 // by the result check below.
-                if (result == CONN_ERROR.CONN_ERROR_NOT_READY == false && deviceInfoPointer != IntPtr.Zero)
+                if (result != CONN_ERROR.CONN_ERROR_NOT_READY && deviceInfoPointer != IntPtr.Zero)
                 {
                     break;
                 }
@@ -232,8 +231,7 @@ namespace Quavilor.SecondScreen.Usb
         public bool OpenConnection(ref ConnectivityInfo connectivityInfo)
         {
             Log.Write("(+)");
-            var tempHandle = IntPtr.Zero;
-            var result = this.stack.ConnectionOpen(this.stack.DeviceHandle, ref connectivityInfo.Param, out tempHandle);
+            var result = this.stack.ConnectionOpen(this.stack.DeviceHandle, ref connectivityInfo.Param, out var tempHandle);
             Log.Write("ConnectionOpen result = " + result);
 
             if (result != CONN_ERROR.CONN_ERROR_NO_ERROR)
@@ -342,7 +340,6 @@ namespace Quavilor.SecondScreen.Usb
         public void OpenDevice(CONN_DEVICE_INFO deviceInfo)
         {
             Log.Write("(+)");            
-            var result = CONN_ERROR.CONN_ERROR_FAILURE;
             if (string.IsNullOrEmpty(deviceInfo.Suid))
             {
                 return;
@@ -351,11 +348,9 @@ namespace Quavilor.SecondScreen.Usb
             // 이미 Open 되어 있으면 Close
             this.CloseDevice();
 
-            var tempHandle = IntPtr.Zero;
-
             Log.Write("Suid : " + deviceInfo.Suid);
             Log.Write("Device Path : " + deviceInfo.DevicePath);
-            result = this.stack.DeviceOpen(this.stack.StackHandle, deviceInfo.Suid, out tempHandle);
+            var result = this.stack.DeviceOpen(this.stack.StackHandle, deviceInfo.Suid, out var tempHandle);
             Log.Write("DeviceOpen result = " + result);
             if (result != CONN_ERROR.CONN_ERROR_NO_ERROR)
             {
@@ -447,10 +442,9 @@ namespace Quavilor.SecondScreen.Usb
                         this.CloseDevice(); // to reset stack handle
                     }
 
-                    IntPtr deviceInfoPointer = IntPtr.Zero;
                     // Queried only to learn whether any device remains; zero remaining shuts the
                     // whole stack down.
-                    this.stack.GetDeviceList(out deviceInfoPointer, out int deviceCount);
+                    this.stack.GetDeviceList(out IntPtr deviceInfoPointer, out int deviceCount);
                     if (deviceInfoPointer != IntPtr.Zero)
                     {
                         this.stack.GetDeviceListFree(deviceInfoPointer);

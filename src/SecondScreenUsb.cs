@@ -99,8 +99,7 @@ namespace Quavilor.SecondScreen.Usb
             if (string.IsNullOrEmpty(partialId))
             {
                 Log.Write("There is no matched MTP devices.");
-                var result = await GetSerialNumberFromDeviceName(deviceName, spareDeviceName);
-                serialNumber = result;
+                serialNumber = await GetSerialNumberFromDeviceName(deviceName, spareDeviceName);
                 if (string.IsNullOrEmpty(serialNumber))
                 {
                     Log.Write("There is no serial matched devices.");
