@@ -11,9 +11,9 @@ namespace Quavilor.SecondScreen.Usb
     /// <summary>
     /// ConnectivityWrapper
     /// </summary>
-    /// <sumarry>
+    /// <remarks>
     /// Singleton Pattern Class
-    /// </sumarry>    
+    /// </remarks>    
     internal class ConnectivityWrapper
     {
         #region Singleton

@@ -20,8 +20,8 @@ namespace Quavilor.SecondScreen.Usb
         private const int SourceReadyPort = 7250;
         private const int RtspPort = 7236;
         private const int UibcPort = 50000;
-        private const int HarwareCursorPort = 50001;
-        private const int HarwareCursorPort2 = 50002;
+        private const int HardwareCursorPort = 50001;
+        private const int HardwareCursorPort2 = 50002;
         private const int RtpPort = 19000;
         private const int RtcpPort = 19001;
         private const int HdcpPort = 25030;
@@ -237,8 +237,8 @@ namespace Quavilor.SecondScreen.Usb
             }
 
             OpenTcpServer(UibcPort);
-            OpenUdpClient(HarwareCursorPort);
-            OpenUdpClient(HarwareCursorPort2);
+            OpenUdpClient(HardwareCursorPort);
+            OpenUdpClient(HardwareCursorPort2);
             OpenTcpClient(HdcpPort);
         }
 

@@ -70,7 +70,7 @@ namespace Quavilor.SecondScreen.Usb
             }
             catch (Exception e)
             {
-                Log.Write("Excpetion : " + e.Message);
+                Log.Write("Exception : " + e.Message);
             }
         }
 
@@ -175,7 +175,7 @@ namespace Quavilor.SecondScreen.Usb
             }
             catch (Exception e)
             {
-                Log.Write("Excpetion : " + e.Message);
+                Log.Write("Exception : " + e.Message);
             }
         }
     }
