@@ -9,11 +9,11 @@ using Windows.Storage;
 
 Trace.Listeners.Add(new ConsoleTraceListener());
 
-const string TabletName = "Galaxy Tab S9";
+const string TabletName = "Quavilor Tab";
 const string Suid = "SUID-0001";
 Tablets.PlugIn(TabletName, @"USB\VID_04E8&PID_6860\R52W10ABCDE", Suid,
-    @"\\?\USB#VID_04E8&PID_6860#6&2A3B4C5D&0&0000#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10ABCDE", "SM-X710");
-UsbMtp.CurrentMtpDevices.Add(new UsbDevice(TabletName, "SM-X710",
+    @"\\?\USB#VID_04E8&PID_6860#6&2A3B4C5D&0&0000#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10ABCDE", "QT-710");
+UsbMtp.CurrentMtpDevices.Add(new UsbDevice(TabletName, "QT-710",
     @"\\?\USB#VID_04E8&PID_6860&MS_COMP_MTP#6&2a3b4c5d&0&0000#{6ac27878-a6fa-4155-ba85-f98f491d4f33}", 1));
 
 void PrintOpened(string when)

@@ -21,9 +21,9 @@ public class UsbLinkTests : IDisposable
     public UsbLinkTests()
     {
         Assert.True(Tablets.PlugIn(MtpTablet, @"USB\VID_04E8&PID_6860\R52W10AAAAA", MtpSuid,
-            @"\\?\USB#VID_04E8&PID_6860#6&2A3B4C5D&0&0000#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10AAAAA", "SM-X710"));
+            @"\\?\USB#VID_04E8&PID_6860#6&2A3B4C5D&0&0000#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10AAAAA", "QT-710"));
         Assert.True(Tablets.PlugIn(SerialTablet, SerialInstanceId, SerialSuid,
-            @"\\?\USB#VID_04E8&PID_6860#R52W10BBBBB#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10BBBBB", "SM-X810"));
+            @"\\?\USB#VID_04E8&PID_6860#R52W10BBBBB#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", "R52W10BBBBB", "QT-810"));
     }
 
     public void Dispose()
@@ -36,7 +36,7 @@ public class UsbLinkTests : IDisposable
 
     private static void AddMtpEntry()
     {
-        UsbMtp.CurrentMtpDevices.Add(new UsbDevice(MtpTablet, "SM-X710",
+        UsbMtp.CurrentMtpDevices.Add(new UsbDevice(MtpTablet, "QT-710",
             @"\\?\USB#VID_04E8&PID_6860&MS_COMP_MTP#6&2a3b4c5d&0&0000#{6ac27878-a6fa-4155-ba85-f98f491d4f33}", 1));
     }
 
